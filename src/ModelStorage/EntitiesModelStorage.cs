@@ -305,8 +305,7 @@ namespace AlneDex.ProcurementProcedureProfile.Math.ModelStorage
                 hasModel = this.models.TryGetValue(id, out objModel);
             }
 
-            // This only reassigns objModel; a missed lookup yields null.
-            model = (objModel == null ? default(T) : objModel);
+            model = objModel;
 
             return hasModel;
         }
